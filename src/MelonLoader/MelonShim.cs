@@ -276,4 +276,85 @@ namespace MelonLoader
         public abstract object BoxedValue { get; set; }
         public abstract void ResetToDefault();
     }
+
+    public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
+    {
+        readonly ConfigEntry<T> _entry;
+
+        internal MelonPreferences_Entry(MelonPreferences_Category category, ConfigEntry<T> entry, string identifier,
+            string displayName, string description, bool isHidden)
+        {
+            Category = category;
+            _entry = entry;
+            Identifier = identifier;
+            DisplayName = displayName;
+            Description = description;
+            IsHidden = isHidden;
+        }
+
+        /// <summary>
+        /// Reads and writes the BepInEx entry, so its acceptable values clamp what is set. A change
+        /// raises OnEntryValueChangedUntyped with the old and the new value.
+        /// </summary>
+        public T Value
+        {
+            get => _entry.Value;
+            set
+            {
+                var old = _entry.Value;
+                _entry.Value = value;
+                if (!Equals(old, _entry.Value)) OnEntryValueChangedUntyped.Invoke(old, _entry.Value);
+            }
+        }
+
+        public override BepInEx.Configuration.ConfigEntryBase Raw => _entry;
+        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override void ResetToDefault() => Value = (T)_entry.DefaultValue;
+    }
+
+    public sealed class MelonEvent<T1, T2>
+    {
+        Action<T1, T2> _handlers;
+        public void Subscribe(Action<T1, T2> handler) => _handlers += handler;
+        public void Invoke(T1 arg1, T2 arg2) => _handlers?.Invoke(arg1, arg2);
+    }
+
+    public static class MelonLogger
+    {
+        /// <summary>A mod's logger, writing to its plugin's BepInEx log source.</summary>
+        public sealed class Instance
+        {
+            readonly BepInEx.Logging.ManualLogSource _log;
+            public Instance(BepInEx.Logging.ManualLogSource log) => _log = log;
+            public void Msg(string txt) => _log.LogInfo(txt);
+            public void Warning(string txt) => _log.LogWarning(txt);
+            public void Error(string txt) => _log.LogError(txt);
+        }
+    }
+
+    /// <summary>Display settings read by BepInEx's ConfigurationManager from an entry's tags.</summary>
+    internal sealed class ConfigurationManagerAttributes
+    {
+        public string DispName;
+        public bool? Browsable;
+        public int? Order;
+        public string Category;
+    }
+}
+
+namespace MelonLoader.Preferences
+{
+    public abstract class ValueValidator
+    {
+        /// <summary>The BepInEx acceptable values for an entry of the given type, or null when they do not fit it.</summary>
+        public abstract AcceptableValueBase ToAcceptable(Type type);
+    }
+
+    public sealed class ValueRange<T> : ValueValidator where T : IComparable
+    {
+        readonly T _min, _max;
+        public ValueRange(T min, T max) { _min = min; _max = max; }
+        public override AcceptableValueBase ToAcceptable(Type type)
+            => type == typeof(T) ? new AcceptableValueRange<T>(_min, _max) : null;
+    }
 }

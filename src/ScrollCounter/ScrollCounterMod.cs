@@ -287,6 +287,65 @@ namespace ScrollCounter
             }
         }
 
+        // One check: the host's answer, the counter on the map's UI, then the run's chests and events and the count
+        // they give.
+        private void Tick()
+        {
+            HostInfo.Tick();
+            // Nothing more happens until the map's UI exists and the counter is built on it.
+            if (!EnsureUi()) return;
+            KeepIcon(_icon);
+            Place();
+            var run = NetworkSingleton<RunManager>.Instance;
+            if (!Enabled.Value || run == null) { Show(false); return; }
+            FindEvents();
+            if (run.Pointer != _runPtr)
+            {
+                // a new run: its chests, the events' flags and the host's answer start over
+                _runPtr = run.Pointer;
+                _seenChests.Clear();
+                _windowChests.Clear();
+                _cycle = -1;
+                foreach (var e in _events) { e.Fired = e.WindowPassed = e.NotAllowed = false; e.FiredCycle = -1; }
+                HostInfo.Reset();
+            }
+            int cycle = run.Cycle;
+            float t = run.CycleTime;
+            if (cycle != _cycle)
+            {
+                // A new cycle puts every window ahead again, and repeating events may fire again.
+                _cycle = cycle;
+                foreach (var e in _events) { e.WindowPassed = false; if (e.Repeating) e.Fired = false; }
+            }
+            int onMap = 0, windowOnMap = 0;
+            foreach (var chest in UnityEngine.Object.FindObjectsOfType<ArtifactChest>())
+            {
+                onMap++;
+                if (_seenChests.Add(chest.Pointer)) OnNewChest(chest.Pointer, cycle, t);
+                if (_windowChests.Contains(chest.Pointer)) windowOnMap++;
+            }
+            int open = 0;
+            bool anyOpen = false, canSpawn = false;
+            foreach (var e in _events)
+            {
+                bool firedNow = e.Fired && e.FiredCycle == cycle;
+                // A random window that shut without its event firing in this cycle has passed; on a repeat cycle the
+                // repeating chest is then taken as not allowed until the host says otherwise.
+                if (e.Random && t > e.Max + 1f && !firedNow)
+                {
+                    e.WindowPassed = true;
+                    if (e.Repeating && RepeatCycle(cycle)) e.NotAllowed = true;
+                }
+                if (WindowOpen(e, cycle, t)) { anyOpen = true; if (Eligible(e) || firedNow) open++; }
+                if (!e.Fired && !e.WindowPassed && (!e.Repeating || RepeatCycle(cycle)) && Eligible(e)) canSpawn = true;
+            }
+            // While a window is open, its chests may be the ones still expected, so they only count at the high end.
+            int low = anyOpen && !ShowExact.Value ? onMap - windowOnMap : onMap;
+            int high = ShowExact.Value ? onMap : low + open;
+            _text.text = low == high ? low.ToString() : $"{low}-{high}";
+            Show(!(HideWhenNone.Value && onMap == 0 && !canSpawn));
+        }
+
         private void Show(bool on)
         {
             // Only hiding is held back while editing; showing always goes through.
