@@ -39,7 +39,8 @@ static class Program
         var lines = File.ReadAllLines(args[0]).Select(l => l.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries))
             .Where(w => w.Length > 0).ToList();
         var setup = lines.TakeWhile(w => w[0] != "at" && w[0] != "end").ToList();
-        var timed = lines.Skip(setup.Count).Select(w => (at: float.Parse(w[1]), words: w[0] == "end" ? w : w[2..])).ToList();
+        var timed = lines.Skip(setup.Count).Select(w => (at: float.Parse(w[1]), words: w[0] == "end" ? w : w[2..]))
+            .OrderBy(t => t.at).ToList();
 
         // the world at 0 s: the player, the artifact manager, the map's sprite and font, its UI and a run in cycle 1
         SingletonPersistent<LocalPlayer>.Instance = new GameObject("LocalPlayer").AddComponent<LocalPlayer>();
@@ -174,7 +175,7 @@ static class Program
         Object.Destroy(_map);
         _map = null;
         while (Chests.Count > 0) Object.Destroy(Chests.Dequeue().gameObject);
-        Object.Destroy(NetworkSingleton<RunManager>.Instance.gameObject);
+        Object.Destroy(NetworkSingleton<RunManager>.Instance?.gameObject);
         NetworkSingleton<RunManager>.Instance = null;
     }
 }

@@ -339,7 +339,9 @@ namespace ScrollCounter
                 if (WindowOpen(e, cycle, t)) { anyOpen = true; if (Eligible(e) || firedNow) open++; }
                 if (!e.Fired && !e.WindowPassed && (!e.Repeating || RepeatCycle(cycle)) && Eligible(e)) canSpawn = true;
             }
-            // While a window is open, its chests may be the ones still expected, so they only count at the high end.
+            // While a window is open, its chests may be the ones still expected, so they only count at the high end;
+            // once every window has shut, they are certain.
+            if (!anyOpen) _windowChests.Clear();
             int low = anyOpen && !ShowExact.Value ? onMap - windowOnMap : onMap;
             int high = ShowExact.Value ? onMap : low + open;
             _text.text = low == high ? low.ToString() : $"{low}-{high}";
