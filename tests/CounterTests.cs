@@ -53,6 +53,7 @@ namespace ScrollCounter.Tests
             var run = Example.Play("net client\nevent 10 100\nat 0 set ShowExact false\nat 1 chest\nat 5 hostinfo 0 0 0 0\n" +
                                    "at 20 hostinfo 0 0 0 1\nat 30 hostinfo 1 0 0 1\nat 40 hostinfo 1 1 1 3\nat 50 hostinfo 1 0\nend 60");
             Assert.Equal(new[] { "0.00 0", "1.00 1", "10.00 1-2", "20.00 1", "30.00 1-2", "40.00 1" }, run.Counts);
+            Assert.DoesNotContain("Warning", run.Output);
         }
 
         [Fact]
