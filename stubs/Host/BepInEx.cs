@@ -19,10 +19,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -106,23 +105,19 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
     }
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public T MinValue { get; }
         public T MaxValue { get; }
         public override object Clamp(object value)
@@ -160,8 +155,6 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, typeof(T), defaultValue, description) => _value = defaultValue;
 
-        public event EventHandler SettingChanged;
-
         /// <summary>A value outside the acceptable values is clamped into them; a change saves the file.</summary>
         public T Value
         {
@@ -171,7 +164,6 @@ namespace BepInEx.Configuration
                 if (Description?.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
@@ -194,7 +186,7 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
 
         /// <summary>Returns the entry with the saved value when the file holds one, else with the default.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)

@@ -6,9 +6,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Left = 0x1, Center = 0x2, Right = 0x4, Midline = 0x2000 }
-    public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis }
+    public enum TextAlignmentOptions { Right }
+    public enum TextWrappingModes { NoWrap }
+    public enum TextOverflowModes { Overflow }
 
     public sealed class TMP_FontAsset : Object
     {
