@@ -361,7 +361,7 @@ namespace ScrollCounter
             var font = FindFont("IrishGrover-Regular SDF") ?? FindFont("TitilliumWeb-Bold SDF");
             if (font != null) { text.font = font; text.fontSharedMaterial = font.material; }
             text.fontSize = 72;
-            text.alignment = TextAlignmentOptions.Midline | TextAlignmentOptions.Right;
+            text.alignment = TextAlignmentOptions.MidlineRight;
             text.textWrappingMode = TextWrappingModes.NoWrap;
             text.overflowMode = TextOverflowModes.Overflow;
             text.color = Color.white;
