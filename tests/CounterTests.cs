@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ScrollCounter.Tests
 {
-    /// <summary>Jobs 3, 4 and 5: the counter on the map, the chest events and the host's answer.</summary>
+    /// <summary>The counter on the map, the chest events and the host's answer.</summary>
     public class CounterTests
     {
         [Fact]

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ScrollCounter.Tests
 {
-    /// <summary>Jobs 6 and 7: the Mod Menu page and the HUD editor on the counter.</summary>
+    /// <summary>The Mod Menu page and the HUD editor on the counter.</summary>
     public class MenuTests
     {
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ScrollCounter.Tests
 {
-    /// <summary>Jobs 1 and 2: the plug-in loads and runs, and its settings live in its BepInEx config file.</summary>
+    /// <summary>The plug-in loads and runs, and its settings live in its BepInEx config file.</summary>
     public class PluginTests
     {
         [Fact]

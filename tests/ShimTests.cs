@@ -44,7 +44,7 @@ namespace ScrollCounter.Tests
         }
     }
 
-    /// <summary>Jobs 8 and 9: the shim's surface for mods, and the glue to the Mod Menu.</summary>
+    /// <summary>The shim's surface for mods, and the glue to the Mod Menu.</summary>
     public class ShimTests : IClassFixture<ShimLoaded>
     {
         [Fact]
