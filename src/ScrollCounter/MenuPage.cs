@@ -43,16 +43,15 @@ namespace ScrollCounter
         {
             HudEditor.RecordSprites("ui_ping_artifact");
             HudEditor.Register(Element);
-            // The innermost call runs first, so the page lists Show, Exact, Hide, the edit button,
-            // Size, then the two offsets.
-            ModMenuCompat.Entry(ModMenuCompat.Entry(ModMenuCompat.Entry(ModMenuCompat.Entry(ModMenuCompat.Entry(ModMenuCompat.Entry(Menu.AddPage("ScrollCounter", "Scroll Counter"),
-                ScrollCounterMod.Enabled, () => "Show Scroll Counter"),
-                ScrollCounterMod.ShowExact, () => "Show Exact Count"),
-                ScrollCounterMod.HideWhenNone, () => "Hide When None")
-                .Buttons(new MenuButton("Edit Position & Size", () => HudEditor.Open(Element), false)),
-                ScrollCounterMod.Size, () => "Size"),
-                ScrollCounterMod.OffsetX, () => "Move Left / Right"),
-                ScrollCounterMod.OffsetY, () => "Move Up / Down");
+            // The page lists Show, Exact, Hide, the edit button, Size, then the two offsets.
+            Menu.AddPage("ScrollCounter", "Scroll Counter")
+                .Entry(ScrollCounterMod.Enabled, () => "Show Scroll Counter")
+                .Entry(ScrollCounterMod.ShowExact, () => "Show Exact Count")
+                .Entry(ScrollCounterMod.HideWhenNone, () => "Hide When None")
+                .Buttons(new MenuButton("Edit Position & Size", () => HudEditor.Open(Element), false))
+                .Entry(ScrollCounterMod.Size, () => "Size")
+                .Entry(ScrollCounterMod.OffsetX, () => "Move Left / Right")
+                .Entry(ScrollCounterMod.OffsetY, () => "Move Up / Down");
         }
 
         // the scroll icon as Register recorded it, for when the loaded sprites no longer hold it
