@@ -15,7 +15,7 @@ namespace ScrollCounter
         const ChallengeId QuestRepeat = ChallengeId.RepeatingScrollRemover;
 
         static IntPtr _messaging;
-        static float _nextSend, _nextFail;
+        static float _nextSend, _retryAt;
         static CustomMessagingManager.HandleNamedMessageDelegate _handler;
 
         /// <summary>False while we have no data from a host (host itself, single player, no server)</summary>
@@ -34,7 +34,7 @@ namespace ScrollCounter
         {
             // After a failure all host-info work pauses for 5 seconds, so a broken state does not
             // throw and log on every check.
-            if (Time.unscaledTime < _nextFail) return;
+            if (Time.unscaledTime < _retryAt) return;
             try
             {
                 var nm = NetworkManager.Singleton;
@@ -44,7 +44,7 @@ namespace ScrollCounter
                 if (!online || nm.IsServer) { ReadLocal(); if (online) Share(nm); return; }
                 Listen(nm);
             }
-            catch (Exception e) { ScrollCounterMod.Log.Warning("host info: " + e.Message); _nextFail = Time.unscaledTime + 5f; }
+            catch (Exception e) { ScrollCounterMod.Log.Warning("host info: " + e.Message); _retryAt = Time.unscaledTime + 5f; }
         }
 
         static void ReadLocal()
